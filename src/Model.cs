@@ -242,7 +242,7 @@ namespace ALBELOR.Data
           if (unode is XmlComment) continue;
           Unit.Kinds kind = ALBELOR.Data.Unit.ParseKind(unode.Name);
           // Child elements with no recognised kind are skipped without error.
-          if (kind == ALBELOR.Data.Unit.Kinds.Invalid) continue;
+          if (kind == ALBELOR.Data.Unit.Kinds.None) continue;
           Unit unit = NewUnit();
           unit.Kind = kind;
           if (unit != null) unit.LoadFromXml(unode);

@@ -1,0 +1,12 @@
+#!/usr/bin/env bash
+# Builds the library and runs its tests on net48 (under Mono) and net10.0.
+# Installs what is missing first (Debian packages; run as root).
+set -euo pipefail
+cd "$(dirname "$0")/.."
+
+if ! command -v mono >/dev/null; then
+    apt-get update
+    DEBIAN_FRONTEND=noninteractive apt-get install -y mono-complete
+fi
+
+dotnet test tests/ALBELOR.Data.Tests
