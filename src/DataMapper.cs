@@ -378,10 +378,6 @@ namespace ALBELOR.Data
 
 		private IDataList LoadListWhere(string where, string orderby, LoadModes mode)
 		{
-			// Lazy is turned into Cache at once, so the SelectId branch below is never taken from
-			// this method.
-			if (mode == LoadModes.Lazy)
-				mode = LoadModes.Cache;
 			if (_Database == null)
 				return NewObjectList();
 
