@@ -243,7 +243,7 @@ namespace ALBELOR.Data
 				return true;
 			}
 			else
-				return Commit(CommitModes.Normal);
+				return CommitMulti(CommitModes.Normal);
 		}
 
 		/// <summary>

@@ -164,7 +164,7 @@ namespace ALBELOR.Data
             return joinsql;
         }
 
-		protected string AsOfWhere()
+		internal string AsOfWhere()
 		{
 			StringBuilder sb = new StringBuilder();
 			BuildAsOfWhere(sb);
@@ -172,11 +172,12 @@ namespace ALBELOR.Data
 		}
 		protected void BuildAsOfWhere(StringBuilder sb)
 		{
-			string s = Unit.AsOfWhere(Workspace, TabAlias);
-			// Appends an " and " term for this table and then recurses into the used children.
+			string s = Unit.AsOfWhere(Workspace, SQLName(TabAlias));
+			// Appends this table's term, after " and " when terms precede it, and then recurses
+			// into the used children.
 			if (s != string.Empty)
 			{
-				if (sb.Length >= 0)
+				if (sb.Length > 0)
 					sb.Append(" and ");
 				sb.Append(s);
 			}

@@ -78,7 +78,8 @@ namespace ALBELOR.Data
       _CheckOnly = (changemode & Modes.Check) != 0;
       // Check implies Test, so a check never renames or drops real tables.
       _TestOnly = (changemode & Modes.Test) != 0 || _CheckOnly;
-      _UpdateAll = (changemode & Modes.UpdateAll) != 0;
+      // A database flagged with ForceModelUpdate has every table rebuilt by its next update.
+      _UpdateAll = (changemode & Modes.UpdateAll) != 0 || _Database.ForceModelUpdate;
       _Script = (changemode & Modes.Script) != 0;
       // A level upgrade forces every table to be rebuilt; a check returns false at once because an
       // update is needed.
@@ -92,7 +93,11 @@ namespace ALBELOR.Data
       if (_CheckOnly) return (_ChangedUnits.Count == 0);
       ReplaceChangedTables();
       RemoveObsoleteTables();
-      if (!_TestOnly && !_Script) _Database.ClearConnections();
+      if (!_TestOnly && !_Script)
+      {
+        _Database.ForceModelUpdate = false;
+        _Database.ClearConnections();
+      }
       return true;
     }
 
@@ -171,9 +176,9 @@ namespace ALBELOR.Data
         Database.TableSQLModes mode = Database.TableSQLModes.All;
         IList newsql = _Database.CreateTableSQL(newunit, newtablename, mode);
         // Both sides are generated with the same temporary name so only structural differences
-        // make the lists unequal.
+        // make the lists unequal; a table renamed through OldName is changed as well.
         IList oldsql = _Database.CreateTableSQL(oldunit, newtablename, mode);
-        if (!ListEqual(newsql, oldsql) || _UpdateAll)
+        if (!ListEqual(newsql, oldsql) || _UpdateAll || oldunit.DbName != newunit.DbName)
         {
           _ChangedUnits.Add(newunit);
           // In check mode the scan stops at the first difference; the caller only needs to know
@@ -236,7 +241,8 @@ namespace ALBELOR.Data
       foreach (Unit newunit in _ChangedUnits)
       {
         string tablename = newunit.DbName;
-        string oldtablename = newunit.OldName;
+        // The live table is found under OldName only until the rename has been done.
+        string oldtablename = _Database.TableExists(tablename) ? tablename : newunit.OldName;
         string newtablename = TempName(tablename);
         // In test mode the filled temp table is dropped and the live table is kept.
         if (_TestOnly)
@@ -253,7 +259,7 @@ namespace ALBELOR.Data
           }
           else
           {
-            // The table under OldName is dropped, then the temp table takes the unit's DbName.
+            // The old table is dropped, then the temp table takes the unit's DbName.
             if (_Database.TableExists(oldtablename)) _Database.DropTable(oldtablename);
             else Log("-- " + oldtablename + " missing in old db");
             _Database.RenameTable(newtablename, tablename);

@@ -81,6 +81,13 @@ namespace ALBELOR.Data
 			// joined links that the select list and from clause read.
 			_Where = BuildWhere(where);
 			_Order = BuildOrder(order);
+			// Each source table and its used joins read the rows valid as of the workspace's date.
+			foreach (Link link in LinkRoot._Parts)
+			{
+				string asof = link.AsOfWhere();
+				if (asof != string.Empty)
+					_Where = _Where == null ? asof : "( " + _Where + " ) and " + asof;
+			}
 			string s = lazy? LinkRoot.SelectSQL : LinkRoot.SelectFullSQL;
 			string sql = "select " + s  + FromWhereOrderBy();
 			return sql;

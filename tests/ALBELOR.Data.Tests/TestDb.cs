@@ -26,16 +26,16 @@ static class TestDb
 
     public static MySqlDatabase Reopen(Database db) => new MySqlDatabase(db.DSN);
 
-    public static T Connect<T>(Database db, bool autoUpdate = true) where T : Workspace, new()
+    public static ShopWorkspace Connect(Database db, bool autoUpdate = true, ShopWorkspace ws = null)
     {
-        var ws = new T { HistoryEnabled = true, AutoUpdateDatabaseModel = autoUpdate };
+        ws ??= new ShopWorkspace();
+        ws.HistoryEnabled = true;
+        ws.AutoUpdateDatabaseModel = autoUpdate;
         // the user is per thread: this thread gets its own before constants are created
         ws.User = null;
         ws.Database = db;
         return ws;
     }
-
-    public static ShopWorkspace Connect(Database db, bool autoUpdate = true) => Connect<ShopWorkspace>(db, autoUpdate);
 
     static IDbCommand Command(Database db, string sql, object[] values)
     {
