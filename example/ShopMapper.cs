@@ -65,4 +65,25 @@ public class ShopMapper<T> : DataMapper where T : ShopObject, new()
         else
             parameter.Value = value ?? DBNull.Value;
     }
+
+    // Reads a value of a change stream into the field at position idField (from 1).
+    public override void ReadField(IDataObject obj, short idField, BinaryReader reader)
+    {
+        var field = Unit.Fields[idField - 1];
+        ((ShopObject)obj)[field.Name] = field.IsReference
+            ? RefMapper(field).GetObjectOrProxy(reader.ReadInt32())
+            : field.DbType switch
+            {
+                FieldType.String or FieldType.Text => reader.ReadString(),
+                FieldType.Decimal or FieldType.Money => reader.ReadDecimal(),
+                FieldType.DateTime => reader.ReadDateTime(),
+                FieldType.Bool => reader.ReadBoolean(),
+                _ => reader.ReadInt32()
+            };
+    }
+
+    public override void NullField(IDataObject obj, short idField)
+    {
+        ((ShopObject)obj)[Unit.Fields[idField - 1].Name] = null;
+    }
 }

@@ -49,6 +49,74 @@ public abstract class ShopObject : DataObject
                 ((ShopObject)obj)[field.Name] = this[field.Name];
         }
     }
+
+    // Writes each field but the id (every record carries it) to the workspace's change stream;
+    // the field id is the field's position in Unit.Fields, counted from 1.
+    public override void WriteObject()
+    {
+        var unit = ALBELORUnit;
+        for (int i = 0; i < unit.Fields.Count; i++)
+        {
+            var field = unit.Fields[i];
+            if (!field.IsColumn || field == unit.IDField)
+                continue;
+            var id = (short)(i + 1);
+            switch (this[field.Name])
+            {
+                case IDataObject reference: ALBELORMapper.WriteFieldValue(this, id, (int)reference.Id); break;
+                case int value: ALBELORMapper.WriteFieldValue(this, id, value); break;
+                case string value: ALBELORMapper.WriteFieldValue(this, id, value); break;
+                case decimal value: ALBELORMapper.WriteFieldValue(this, id, value); break;
+                case DateTime value: ALBELORMapper.WriteFieldValue(this, id, value); break;
+                case bool value: ALBELORMapper.WriteFieldValue(this, id, value); break;
+                case null when field.IsReference: ALBELORMapper.WriteFieldValue(this, id, 0); break;
+                case null: ALBELORMapper.WriteFieldValue(this, id, (string)null); break;
+            }
+        }
+    }
+
+    public override void WriteXML(XMLWriter writer)
+    {
+        var unit = ALBELORUnit;
+        writer.WriteElementStart(unit.Name);
+        foreach (var field in unit.Fields)
+        {
+            if (!field.IsColumn)
+                continue;
+            var value = this[field.Name];
+            if (field.IsReference)
+                writer.WriteElementReference(field.Name, value);
+            else if (value is string text)
+                writer.WriteElementString(field.Name, text);
+            else if (value is int number)
+                writer.WriteElementInt(field.Name, number);
+            else if (value is decimal amount)
+                writer.WriteElementDecimal(field.Name, amount);
+            else if (value is DateTime date)
+                writer.WriteElementDateTime(field.Name, date);
+            else if (value is bool flag)
+                writer.WriteElementBool(field.Name, flag);
+        }
+        writer.WriteElementEnd(unit.Name);
+    }
+
+    public override void ReadXMLAttribute(XMLReader reader, string name)
+    {
+        var field = ALBELORUnit[name];
+        if (field == null)
+            reader.SkipElement();
+        else if (field.IsReference)
+            this[name] = ALBELORMapper.Workspace.GetMapper(field.RefUnit.Name).GetObjectOrProxy(reader.ReadReference() ?? 0);
+        else
+            this[name] = field.DbType switch
+            {
+                FieldType.String or FieldType.Text => reader.ReadString(),
+                FieldType.Decimal or FieldType.Money => reader.ReadDecimal(),
+                FieldType.DateTime => reader.ReadDateTime(),
+                FieldType.Bool => reader.ReadBool(),
+                _ => reader.ReadInt()
+            };
+    }
 }
 
 /// <summary>

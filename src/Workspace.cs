@@ -840,6 +840,8 @@ namespace ALBELOR.Data
                     destws.Commit(DataSet.CommitModes.Raw);
                 }
             }
+            // The copied ids are taken into the destination's counters.
+            destws.InitCounter();
             destws.Database.ClearConnections();
             sourcews.Database.ClearConnections();
             Trace.WriteLine("transfer done");
@@ -945,28 +947,33 @@ namespace ALBELOR.Data
         }
 
         /// <summary>
-        /// A background thread traces progress every 5 seconds until DataStream becomes null.
-        /// ReadAllFromStream disposes the stream through its BinaryReader.
+        /// A background thread traces progress every 5 seconds until the stream field becomes
+        /// null. Only the field is set, so nothing is written into the input. ReadAllFromStream
+        /// disposes the stream through its BinaryReader.
         /// </summary>
         public static void ImportAdf(Workspace sourcews, Stream stream)
         {
-            sourcews.DataStream = stream;
+            sourcews._DataStream = stream;
             DateTime start = DateTime.UtcNow;
             Tools.StartBackgroundThread("importer", sourcews.ImportInfo);
             sourcews.ReadAllFromStream();
             double time = (DateTime.UtcNow - start).TotalSeconds;
             Trace.WriteLine("read in " + time + "s");
             sourcews.Database.ClearConnections();
-            sourcews.DataStream = null;
+            sourcews._DataStream = null;
             Trace.WriteLine("import done");
         }
 
         void ImportInfo()
         {
-            var length = _DataStream.Length;
+            // The import can end before this thread runs: a null or closed stream ends it at once.
+            var stream = _DataStream;
+            if (stream == null || !stream.CanSeek)
+                return;
+            var length = stream.Length;
             while (_DataStream != null)
             {
-                var pos = _DataStream.Position;
+                var pos = stream.Position;
                 // Percent uses integer math. For example, position 250 of length 1000 gives 25%. A
                 // zero-length stream would divide by zero.
                 var msg = $"{pos}/{length} {pos * 100 / length}%";
@@ -1528,8 +1535,8 @@ namespace ALBELOR.Data
         /// <summary>
         /// Background loop that moves buffered change records to the data stream. It is bound to
         /// the stream that was current when it started, and it exits on the first tick after
-        /// DataStream points elsewhere. Each stream assignment starts a new loop, so at most one
-        /// loop keeps working per stream.
+        /// DataStream points elsewhere. Each non-null stream assignment starts a new loop, so at
+        /// most one loop keeps working per stream.
         /// </summary>
         private void WriterFlushThread(Stream currentStream)
         {
@@ -1592,6 +1599,7 @@ namespace ALBELOR.Data
                 // GetBuffer returns the whole backing array, so the count is limited to Length.
                 // The cast to int assumes the buffer stays below 2 GB between flushes.
                 _DataStream.Write(MemoryBuffer.GetBuffer(), 0, (int)len);
+                _DataStream.Flush();
                 // Position and length are reset so the next records start at offset 0 and reuse
                 // the existing array.
                 MemoryBuffer.Position = 0;
@@ -1610,9 +1618,10 @@ namespace ALBELOR.Data
         internal Stream DataStream
         {
             get { return _DataStream; }
-            // Order matters here. Pending bytes are first flushed into the old stream. Then a
-            // fresh buffer is created, and it always begins with the model XML, so every stream
-            // opens with the model it was written against. Readers depend on that header in
+            // Order matters here. Pending bytes are first flushed into the old stream. Setting
+            // null then stops streaming. Otherwise a fresh buffer is created, and it always
+            // begins with the completed model's XML, so every stream opens with the model whose
+            // field positions it was written against. Readers depend on that header in
             // LoadAndAdjustModelFromStream.
             set
             {
@@ -1620,9 +1629,15 @@ namespace ALBELOR.Data
                 {
                     FlushWriteBuffer();
                     _DataStream = value;
+                    if (value == null)
+                    {
+                        MemoryBuffer = null;
+                        BufferWriter = null;
+                        return;
+                    }
                     MemoryBuffer = new MemoryStream();
                     BufferWriter = new BinaryWriter(MemoryBuffer);
-                    BufferWriter.Write(_Model.OriginalXML);
+                    BufferWriter.Write(_Model.ToString());
                     // The lambda reads _DataStream inside the lock, so the flush loop compares
                     // against the stream assigned here.
                     Tools.StartBackgroundThread("WorkspaceWriter", () => WriterFlushThread(_DataStream));

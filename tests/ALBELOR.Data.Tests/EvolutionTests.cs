@@ -4,30 +4,13 @@ using Xunit;
 
 public class EvolutionTests
 {
-    static readonly string Shop = new StreamReader(typeof(ShopWorkspace).Assembly.GetManifestResourceStream("ALBELOR.Example.Shop.xml")).ReadToEnd();
-
     // the example's model with a unit that the next version removes
-    static readonly string V1 = Shop.Replace("</model>", "<table id=\"Coupon\"><field id=\"Id\" type=\"id\" /><field id=\"Code\" type=\"string\" /></table></model>");
+    static readonly string V1 = TestDb.ShopXml.Replace("</model>", "<table id=\"Coupon\"><field id=\"Id\" type=\"id\" /><field id=\"Code\" type=\"string\" /></table></model>");
 
     // a field renamed and one added, Order renamed to Purchase, Coupon gone
-    static readonly string V2 = Shop.Replace("version=\"1\"", "version=\"2\"")
+    static readonly string V2 = TestDb.ShopXml.Replace("version=\"1\"", "version=\"2\"")
         .Replace("<field id=\"City\"", "<field id=\"Phone\" type=\"string\" /><field id=\"Town\" oldname=\"City\"")
         .Replace("<table id=\"Order\">", "<table id=\"Purchase\" oldname=\"Order\">");
-
-    class EvolvingWorkspace : ShopWorkspace
-    {
-        private readonly string _Xml;
-
-        public EvolvingWorkspace(string xml) => _Xml = xml;
-
-        public override void InitModel()
-        {
-            Model.LoadFromXMLString(_Xml);
-            AddMapper(new ShopMapper<ALBELORUser>("ALBELORUser"));
-            AddMapper(new ShopMapper<Customer>("Customer"));
-            AddMapper(new ShopMapper<Order>(Model["Order"] == null ? "Purchase" : "Order"));
-        }
-    }
 
     static string[] Tables(Database db) => db.TableList.OrderBy(t => t, StringComparer.Ordinal).ToArray();
 
@@ -35,7 +18,7 @@ public class EvolutionTests
     public void UpdateCopiesDataAcrossRenamesAndDropsOldTables()
     {
         var db = TestDb.Create("evolve");
-        var ws = TestDb.Connect(db, ws: new EvolvingWorkspace(V1));
+        var ws = TestDb.Connect(db, ws: new ModelWorkspace(V1));
         ws.LoginUser("evolver");
         var alice = (Customer)ws.Customers.CreateObject();
         alice.Name = "Alice";
@@ -57,7 +40,7 @@ public class EvolutionTests
         Assert.Equal(before, Tables(db));
         Assert.Single(TestDb.Rows(db, "select Id from `Order`"));
 
-        TestDb.Connect(TestDb.Reopen(db), ws: new EvolvingWorkspace(V2));
+        TestDb.Connect(TestDb.Reopen(db), ws: new ModelWorkspace(V2));
 
         Assert.Equal(new[] { "ALBELORProp", "ALBELORUser", "Customer", "Purchase" }, Tables(db));
         Assert.Equal(new object[] { "Lyon", DBNull.Value }, TestDb.Rows(db, "select Town, Phone from Customer where Id = @p0", alice.Id).Single());
@@ -69,19 +52,19 @@ public class EvolutionTests
     public void StoredVersionsAreCheckedAndForcedUpdateRebuilds()
     {
         var db = TestDb.Create("versions");
-        TestDb.Connect(db, ws: new EvolvingWorkspace(V2));
+        TestDb.Connect(db, ws: new ModelWorkspace(V2));
 
         var ex = Assert.Throws<Exception>(() => TestDb.Connect(TestDb.Reopen(db)));
         Assert.Equal("model version 2 in database is higher than model version 1 in program - please use a newer version of the program", ex.Message);
         var v3 = V2.Replace("version=\"2\"", "version=\"3\" minversion=\"3\"");
-        ex = Assert.Throws<Exception>(() => TestDb.Connect(TestDb.Reopen(db), ws: new EvolvingWorkspace(v3)));
+        ex = Assert.Throws<Exception>(() => TestDb.Connect(TestDb.Reopen(db), ws: new ModelWorkspace(v3)));
         Assert.Equal("minimum required version 3 is not met by database model with version 2 - please upgrade via an older program version first", ex.Message);
 
         TestDb.Exec(db, "insert into Purchase (Id, Amount, State) values (@p0, @p1, @p1)", 7, 0);
         db.ExecSQL("alter table Purchase add column Junk int");
         db.ForceModelUpdate = true;
         Assert.True(db.ForceModelUpdate);
-        TestDb.Connect(TestDb.Reopen(db), ws: new EvolvingWorkspace(V2));
+        TestDb.Connect(TestDb.Reopen(db), ws: new ModelWorkspace(V2));
 
         Assert.False(db.ForceModelUpdate);
         Assert.Equal(new object[] { 7 }, TestDb.Rows(db, "select * from Purchase").Single().Take(1));

@@ -1,4 +1,3 @@
-using System.Xml;
 using ALBELOR.Data;
 using ALBELOR.Example;
 using Xunit;
@@ -7,10 +6,8 @@ public class SchemaTests
 {
     static Model ShopModel()
     {
-        var doc = new XmlDocument();
-        doc.Load(typeof(ShopWorkspace).Assembly.GetManifestResourceStream("ALBELOR.Example.Shop.xml"));
         var model = new Model();
-        model.LoadFromXml(doc);
+        model.LoadFromXMLString(TestDb.ShopXml);
         model.Complete();
         return model;
     }

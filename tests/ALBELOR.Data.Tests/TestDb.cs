@@ -14,6 +14,9 @@ static class TestDb
     const string Framework = "net48";
 #endif
 
+    public static readonly string ShopXml =
+        new StreamReader(typeof(ShopWorkspace).Assembly.GetManifestResourceStream("ALBELOR.Example.Shop.xml")).ReadToEnd();
+
     public static MySqlDatabase Create(string name)
     {
         var dsn = Environment.GetEnvironmentVariable("ALBELOR_TEST_DSN");
@@ -76,5 +79,23 @@ static class TestDb
             db.ReleaseCommand(cmd);
         }
         return rows;
+    }
+}
+
+/// <summary>
+/// The example's workspace on another version of its model; Order may be renamed to Purchase.
+/// </summary>
+class ModelWorkspace : ShopWorkspace
+{
+    private readonly string _Xml;
+
+    public ModelWorkspace(string xml) => _Xml = xml;
+
+    public override void InitModel()
+    {
+        Model.LoadFromXMLString(_Xml);
+        AddMapper(new ShopMapper<ALBELORUser>("ALBELORUser"));
+        AddMapper(new ShopMapper<Customer>("Customer"));
+        AddMapper(new ShopMapper<Order>(Model["Order"] == null ? "Purchase" : "Order"));
     }
 }

@@ -1,4 +1,6 @@
+using System.Text;
 using ALBELOR.Data;
+using ALBELOR.Example;
 using Xunit;
 
 public class XmlTests
@@ -37,5 +39,41 @@ public class XmlTests
         var reader = new XMLReader("<Text>a&nbsp;b</Text>", null);
         var ex = Assert.Throws<Exception>(() => reader.ReadString());
         Assert.Equal("unhandled special nbsp", ex.Message);
+    }
+
+    [Fact]
+    public void ExportedObjectsReadBackThroughTheWorkspace()
+    {
+        var ws = TestDb.Connect(TestDb.Create("xml"));
+        ws.LoginUser("writer");
+        var customer = (Customer)ws.Customers.CreateObject();
+        customer.Name = "Tom & \"Jerry's\" <Shop>";
+        customer.City = "Lyon";
+        var order = (Order)ws.Orders.CreateObject();
+        (order.Customer, order.Amount, order.Paid, order.Date, order.State) = (customer, 9.5m, true, new DateTime(2026, 12, 1), OrderState.Shipped);
+        ws.Commit();
+        var text = new MemoryStream();
+        using (var writer = new StreamWriter(text))
+            Workspace.ExportXml(ws, writer, null);
+        var xml = Encoding.UTF8.GetString(text.ToArray());
+
+        var reader = TestDb.Connect(TestDb.Reopen(ws.Database));
+        var objects = new XMLReader("<All>" + xml + "</All>", reader).ReadList();
+        var rewritten = new XMLWriter();
+        foreach (DataObject obj in objects)
+            obj.WriteXML(rewritten);
+
+        Assert.Equal(xml.TrimEnd(), rewritten.ToString());
+        var read = objects.OfType<Customer>().Single(c => c.Id.Equals(customer.Id));
+        Assert.True(read.IsCreated);
+        Assert.Equal(customer.Name, read.Name);
+        var readOrder = (Order)XMLReader.ReadObject(reader, xml.Substring(xml.IndexOf("<Order>")));
+        Assert.Equal(new object[] { order.Id, customer.Id, 9.5m, true, OrderState.Shipped },
+            new object[] { readOrder.Id, readOrder.Customer.Id, readOrder.Amount, readOrder.Paid, readOrder.State });
+
+        var parameter = ws.Database.GetParameter(0, "text", true);
+        ParameterHelper.SetXmlString(parameter, customer);
+        Assert.Contains("<Name>Tom &amp; &quote;Jerry&apos;s&quote; &lt;Shop&gt;</Name>", (string)parameter.Value);
+        Assert.Contains((string)parameter.Value, xml);
     }
 }

@@ -1,0 +1,39 @@
+using System.Text.RegularExpressions;
+using ALBELOR.Data;
+using ALBELOR.Example;
+using Xunit;
+
+public class DataImportTests
+{
+    [Fact]
+    public void ImportsRowsAndGeneratesCode()
+    {
+        var db = TestDb.Create("import");
+        var ws = TestDb.Connect(db);
+        var order = (Order)ws.Orders.CreateObject();
+        order.Amount = 4;
+        ((Customer)ws.Customers.CreateObject()).Name = "Nameless City";
+        ws.Commit();
+
+        Assert.Equal((0, Common.DateTimeNull, 4m, false),
+            DataImport.ImportList(db, "Order", i => (i.GetInt("Customer"), i.GetDateTime("Date"), i.GetDecimal("Amount"), i.GetBoolean("Paid"))).Single());
+        Assert.Equal(new[] { "Nameless City ", "Walk-in customer " },
+            DataImport.ImportList(db, "Customer", i => i.GetString("Name") + " " + (i.GetString("City") ?? "")).OrderBy(s => s));
+        Assert.Null(DataImport.ImportList(db, "Customer", i => i.GetString("City")).First(c => c != ""));
+
+        string code;
+        using (var import = new DataImport(db, DataImport.Modes.TableStructure, "Order"))
+            code = import.GenerateClass("Order", null, false);
+        var calls = Regex.Matches(code, @"import\.(Get\w+)\(").Cast<Match>().Select(m => m.Groups[1].Value).ToArray();
+        Assert.Equal(new[] { "GetInt32", "GetDecimal", "GetInt32", "GetDateTime", "GetBoolean", "GetInt32" }, calls);
+        Assert.All(calls, call => Assert.NotNull(typeof(DataImport).GetMethod(call, new[] { typeof(int) })));
+        Assert.Contains("SQLSelect=\"SELECT `Id`, `Amount`, `Customer`, `Date`, `Paid`, `State` FROM `Order`\"", code);
+
+        var workspaceCode = DataImport.GenerateImportClassCode("Shop.Import", db, null, DataImport.GenerateMode.Tables);
+        foreach (var table in new[] { "ALBELORProp", "ALBELORUser", "Customer", "Order" })
+            Assert.Contains($"public {table}[] {table};", workspaceCode);
+        var ex = Assert.Throws<Exception>(() =>
+            DataImport.GenerateImportClassCode("Shop.Import", db, null, DataImport.GenerateMode.Tables, new[] { "select 1" }));
+        Assert.Equal("cannot mix explicit sources and implicit generatemodes for tables/views", ex.Message);
+    }
+}
