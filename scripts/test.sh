@@ -4,9 +4,12 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 
-if ! command -v mono >/dev/null; then
+missing=""
+command -v mono >/dev/null || missing="$missing mono-complete"
+command -v mariadbd >/dev/null || missing="$missing mariadb-server"
+if [ -n "$missing" ]; then
     apt-get update
-    DEBIAN_FRONTEND=noninteractive apt-get install -y mono-complete
+    DEBIAN_FRONTEND=noninteractive apt-get install -y $missing
 fi
 
 eval "$(bash scripts/start-mariadb.sh)"
