@@ -241,8 +241,7 @@ namespace ALBELOR.Data
       foreach (Unit newunit in _ChangedUnits)
       {
         string tablename = newunit.DbName;
-        // The live table is found under OldName only until the rename has been done.
-        string oldtablename = _Database.TableExists(tablename) ? tablename : newunit.OldName;
+        string oldtablename = newunit.OldName;
         string newtablename = TempName(tablename);
         // In test mode the filled temp table is dropped and the live table is kept.
         if (_TestOnly)
@@ -259,8 +258,10 @@ namespace ALBELOR.Data
           }
           else
           {
-            // The old table is dropped, then the temp table takes the unit's DbName.
-            if (_Database.TableExists(oldtablename)) _Database.DropTable(oldtablename);
+            // The old table is dropped, then the temp table takes the unit's DbName. The live
+            // table is found under OldName only until the rename has been done.
+            if (_Database.TableExists(tablename)) _Database.DropTable(tablename);
+            else if (_Database.TableExists(oldtablename)) _Database.DropTable(oldtablename);
             else Log("-- " + oldtablename + " missing in old db");
             _Database.RenameTable(newtablename, tablename);
             _Database.ExecSQL(postsql);
