@@ -166,6 +166,7 @@ namespace ALBELOR.Data
 			}
 			// all have to be there, move from Changed (rather than Constructed) to here
 			this._State = DataObjectStates.Deleted;
+			SetCurrentUser();
 		} // _SetDeleted
 
 		private void SaveOriginal()

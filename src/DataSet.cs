@@ -59,14 +59,14 @@ namespace ALBELOR.Data
 		}
 
 		/// <summary>
-		/// Loops forever, committing every CommitInterval milliseconds; an exception from Commit
+		/// Loops forever, committing every CommitInterval milliseconds; an exception from CommitMulti
 		/// ends the thread.
 		/// </summary>
 		private void CommitThread()
 		{
 			while(true)
 			{
-				Commit(CommitModes.Normal);
+				CommitMulti(CommitModes.Normal);
 				Thread.Sleep(CommitInterval);
 			}
 		}

@@ -717,7 +717,7 @@ namespace ALBELOR.Data
                 return true;
             }
 
-            return _DataSet.Commit(mode);
+            return _DataSet.CommitMulti(mode);
         }
 
         public IUser User

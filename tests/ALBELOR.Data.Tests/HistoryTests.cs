@@ -43,6 +43,21 @@ public class HistoryTests
         var ofAlice = new Expression(new Equal(), QX.PropertyExpr(customerOfOrder, "Name"), new Expression("Alice"));
         Assert.Single(ws.Orders.LoadList(ofAlice));
 
+        // a commit with a mode closes history rows too, and a deletion names the user who deleted
+        ws.LoginUser("clerk");
+        var carol = (Customer)ws.Customers.CreateObject();
+        carol.Name = "Carol";
+        ws.Commit();
+        carol.City = "Nice";
+        ws.Commit(DataSet.CommitModes.Normal);
+        var auditor = (ALBELORUser)ws.LoginUser("auditor");
+        ws.Delete(carol);
+        ws.Commit(DataSet.CommitModes.Normal);
+        var carolRows = TestDb.Rows(db, "select ALBELORExpiryDate, ALBELORLastUser from Customer where Id = @p0 order by ALBELORVersion", carol.Id);
+        Assert.Equal(3, carolRows.Count);
+        Assert.DoesNotContain(carolRows, r => (DateTime)r[0] == Common.DateTimeMax);
+        Assert.Equal(auditor.Id, carolRows[2][1]);
+
         ws.AsOfDate = beforeChange;
         var then = (Customer)ws.Customers.GetObject(alice.Id);
         Assert.NotSame(alice, then);
