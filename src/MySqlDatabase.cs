@@ -82,6 +82,14 @@ public class MySqlDatabase : Database
         }
     }
 
+    /// <summary>
+    /// MariaDB reads a backslash in a quoted literal as an escape, so it is doubled as well.
+    /// </summary>
+    public override string SQLString(string s)
+    {
+        return base.SQLString(s.Replace("\\", "\\\\"));
+    }
+
     public override void RenameTable(string oldname, string name)
     {
         ExecSQL("rename table " + SQLName(oldname) + " to " + SQLName(name));

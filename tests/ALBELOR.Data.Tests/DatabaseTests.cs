@@ -21,6 +21,10 @@ public class DatabaseTests
         Assert.True(db.UpdateProp("counter", "7", "2", null));
         Assert.Equal(7, db.GetPropInt("counter", null));
 
+        db.SetProp("dir", @"C:\tmp", null, null);
+        Assert.True(db.UpdateProp("dir", @"D:\new", @"C:\tmp", null));
+        Assert.Equal(@"D:\new", db.GetProp("dir", null));
+
         db.DeleteProp("counter", null);
         Assert.Null(db.GetProp("counter", null));
         Assert.Equal(Database.PropIntNotFound, db.GetPropInt("counter", null));

@@ -25,7 +25,7 @@ public class QueryTests
         ws.LoginUser("qx");
         var alice = (Customer)ws.Customers.CreateObject();
         alice.Name = "Alice";
-        alice.City = "Lyon";
+        alice.City = @"Lyon\";
         foreach (var (customer, amount, paid, state) in new[]
                  {
                      (alice, 10m, true, OrderState.Shipped), (alice, 20m, false, OrderState.Open),
@@ -50,6 +50,9 @@ public class QueryTests
         var paidFirstThenLargest = new Expression(new And(), new Expression(new Not(), Path(orderRoot, "Paid"), null),
             new Expression(new Not(), byAmount, null));
         Assert.Equal(new[] { 30m, 10m, 40m, 20m }, Amounts(ws.Orders.LoadList(null, paidFirstThenLargest)));
+
+        var inLyon = new Expression(new Equal(), Path(customerOfOrder, "City"), new Expression(@"Lyon\"));
+        Assert.Equal(new[] { 10m, 20m }, Amounts(ws.Orders.LoadList(inLyon, byAmount)));
 
         var noCity = new Expression(new Equal(), Path(Root("Customer"), "City"), Expression.Empty);
         Assert.Equal(new[] { "Walk-in customer" }, ws.Customers.LoadList(noCity).Cast<Customer>().Select(c => c.Name));
