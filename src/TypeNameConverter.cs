@@ -120,6 +120,10 @@ namespace ALBELOR.Data {
 				case "datetime" : typname = "System.DateTime"; break;
 				case "decimal" : typname = "System.Decimal"; break;
 				case "float" : typname = "System.Single"; break;
+				case "double" : typname = "System.Double"; break;
+				case "guid" : typname = "System.Guid"; break;
+				case "object" : typname = "System.Object"; break;
+				case "ilist" : typname = "System.Collections.IList"; break;
 				case "bytes":
 				case "byte[]": typname = "System.Byte[]"; break;
 				default: break;

@@ -61,7 +61,7 @@ public class CodeGenTests
         Assert.Equal(typeof(DateTime), TypeNameConverter.GetCSBaseType("datetime"));
         Assert.Null(TypeNameConverter.GetCSBaseTypeName("char"));
         Assert.Throws<NullReferenceException>(() => TypeNameConverter.GetCSBaseType("char"));
-        var ex = Assert.Throws<Exception>(() => TypeNameConverter.GetCSBaseType("guid"));
-        Assert.Equal("cannot find type for Guid/guid", ex.Message);
+        Assert.Equal(new[] { typeof(double), typeof(Guid), typeof(object), typeof(System.Collections.IList) },
+            new[] { "double", "guid", "object", "list" }.Select(TypeNameConverter.GetCSBaseType));
     }
 }
