@@ -218,6 +218,14 @@ namespace ALBELOR.Data
 			DataObject obj = (DataObject)_Workspace.CreateObject( elementName );
 			if ( obj == null ) throw new Exception( "problem reading object with elementname " + elementName + "; cannot be created in workspace" );
 			obj.ReadXML( this );
+			// Entered in its mapper under the id it read, unless an object holds that id already,
+			// so that references read later resolve to it; Add skips an object of its own mapper.
+			DataMapper mapper = obj.ALBELORMapper;
+			if ( mapper != null && obj.Id != null && mapper[ obj.Id ] == null )
+			{
+				obj.ALBELORMapper = null;
+				mapper.Add( obj );
+			}
 			ReadElementEnd( elementName );
 			return obj;
 		}

@@ -71,6 +71,12 @@ public class XmlTests
         Assert.Equal(new object[] { order.Id, customer.Id, 9.5m, true, OrderState.Shipped },
             new object[] { readOrder.Id, readOrder.Customer.Id, readOrder.Amount, readOrder.Paid, readOrder.State });
 
+        // a reference to an object of the same document resolves to it, with no row in the database
+        var both = new XMLWriter();
+        both.WriteElementList("Objects", new object[] { customer, order });
+        var copies = new XMLReader(both.ToString(), TestDb.Connect(TestDb.Create("xml_empty"))).ReadList();
+        Assert.Same(copies[0], ((Order)copies[1]).Customer);
+
         var parameter = ws.Database.GetParameter(0, "text", true);
         ParameterHelper.SetXmlString(parameter, customer);
         Assert.Contains("<Name>Tom &amp; &quote;Jerry&apos;s&quote; &lt;Shop&gt;</Name>", (string)parameter.Value);
