@@ -1012,6 +1012,7 @@ namespace ALBELOR.Data
             string xmlmodel = reader.ReadString();
             Model oldmodel = new Model();
             oldmodel.LoadFromXMLString(xmlmodel);
+            StreamModel = oldmodel;
 
             MapperByOriginalId = new Dictionary<short, DataMapper>();
             foreach (Unit oldUnit in oldmodel.Units)
@@ -1466,7 +1467,7 @@ namespace ALBELOR.Data
             else
             {
                 // The entry is null for units that no longer exist in the current model. Such
-                // records end at the null check below without reaching a mapper.
+                // records end at the null check below, where their value is read past.
                 mapper = MapperByOriginalId[UnitId];
                 if (mapper != null)
                 {
@@ -1476,6 +1477,8 @@ namespace ALBELOR.Data
                         // An object id not yet in the map creates a new object under that same id,
                         // so ids are kept across export and import.
                         obj=mapper.NewObject(objId);
+                        // New objects of this workspace get ids after the largest one read.
+                        if (objId > mapper._LatestId) mapper._LatestId = objId;
                     }
                 }
                 else
@@ -1490,13 +1493,15 @@ namespace ALBELOR.Data
 
             if (obj == null)
             {
+                SkipFieldValue(reader, UnitId, FieldId);
                 return;
             }
 
             // FieldMap is indexed by the 1-based field position in the stored model, and it holds
             // a 1-based position in the current model. A mapped value of 0 means the field was
-            // deleted, and neither branch below runs for it. The sign of a null marker is kept
-            // through the mapping: stored -3 maps to -FieldMap[3].
+            // deleted, and its value is read past. The sign of a null marker is kept through the
+            // mapping: stored -3 maps to -FieldMap[3].
+            short streamFieldId = FieldId;
             if (mapper.FieldMap != null)
             {
                 if (FieldId < 0)
@@ -1516,6 +1521,38 @@ namespace ALBELOR.Data
             if (FieldId < 0)
             {
                 mapper.NullField(obj, (short)-FieldId);
+            }
+            else
+            {
+                SkipFieldValue(reader, UnitId, streamFieldId);
+            }
+        }
+
+        /// <summary>
+        /// Reads past the value of a record that the current model has no place for, by the type
+        /// of its field in the stream's own model, as WriteField wrote it: a reference as its int
+        /// id, a date as its ticks. A null marker (a negative field id) carries no value.
+        /// </summary>
+        private void SkipFieldValue(BinaryReader reader, short unitId, short fieldId)
+        {
+            if (fieldId < 0)
+            {
+                return;
+            }
+            Field field = StreamModel.Units.First(u => u.Id == unitId).Fields[fieldId - 1];
+            switch (field.IsReference ? FieldType.Int : field.DbType)
+            {
+                case FieldType.String:
+                case FieldType.Text: reader.ReadString(); break;
+                case FieldType.Decimal:
+                case FieldType.Money: reader.ReadDecimal(); break;
+                case FieldType.DateTime: reader.ReadInt64(); break;
+                case FieldType.Double: reader.ReadDouble(); break;
+                case FieldType.Float: reader.ReadSingle(); break;
+                case FieldType.Bool:
+                case FieldType.Byte: reader.ReadByte(); break;
+                case FieldType.Short: reader.ReadInt16(); break;
+                default: reader.ReadInt32(); break;
             }
         }
 
@@ -1647,6 +1684,7 @@ namespace ALBELOR.Data
 
         #region fields
 
+        private Model StreamModel;
         private short LastReadIdUnit;
         private int LastReadIdObject;
         private DataMapper LastReadMapper;

@@ -83,7 +83,8 @@ static class TestDb
 }
 
 /// <summary>
-/// The example's workspace on another version of its model; Order may be renamed to Purchase.
+/// The example's workspace on another version of its model; Order may be renamed to Purchase
+/// or left out.
 /// </summary>
 class ModelWorkspace : ShopWorkspace
 {
@@ -96,6 +97,8 @@ class ModelWorkspace : ShopWorkspace
         Model.LoadFromXMLString(_Xml);
         AddMapper(new ShopMapper<ALBELORUser>("ALBELORUser"));
         AddMapper(new ShopMapper<Customer>("Customer"));
-        AddMapper(new ShopMapper<Order>(Model["Order"] == null ? "Purchase" : "Order"));
+        var order = Model["Order"] ?? Model["Purchase"];
+        if (order != null)
+            AddMapper(new ShopMapper<Order>(order.Name));
     }
 }

@@ -97,6 +97,16 @@ public class TransferTests
                 Assert.Null(received.Customer.Name);
             }
 
+            // a unit and a field that the model no longer has are read past; new ids follow the imported ones
+            var smaller = System.Text.RegularExpressions.Regex.Replace(TestDb.ShopXml,
+                "<table id=\"Order\">.*?</table>|<field id=\"City\"[^>]*>", "", System.Text.RegularExpressions.RegexOptions.Singleline);
+            var without = TestDb.Connect(TestDb.Create("adf_less"), ws: new ModelWorkspace(smaller));
+            Workspace.ImportAdf(without, new MemoryStream(stream.ToArray()));
+            Assert.Equal(new[] { "Alice", "Bob" }, new object[] { 2, 3 }.Select(id => ((Customer)without.Customers[id]).Name));
+            var next = (Customer)without.Customers.CreateObject();
+            without.Commit();
+            Assert.Equal(4, next.Id);
+
             var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + Workspace.DataFileExtension);
             var walkIn = source.Constants.Customer.WalkIn;
             var fields = source.Customers.Unit.Fields;
