@@ -177,11 +177,11 @@ namespace ALBELOR.Data
         /// <summary>
         /// The import is created lazily on the first MoveNext and disposed only when the
         /// enumeration ends or the enumerator is disposed. A partly consumed enumerator keeps the
-        /// reader open.
+        /// reader open. With Modes.SQL, tableName is the statement to read.
         /// </summary>
-        public static IEnumerable<T> ImportList<T>( Database db, string tableName, Func<DataImport, T> loadFunc )
+        public static IEnumerable<T> ImportList<T>( Database db, string tableName, Func<DataImport, T> loadFunc, Modes mode = Modes.Table )
         {
-            using ( DataImport import = new DataImport( db, DataImport.Modes.Table, tableName ) )
+            using ( DataImport import = new DataImport( db, mode, tableName ) )
                 while ( import.Read() )
                     yield return loadFunc( import );
         }
@@ -267,7 +267,7 @@ public void ImportDatabase( Database db, Func<Type, bool> filter = null )
 if ( filter( typeof( __classname__ ) ) )
 {
     Trace.WriteLine(""import __tablename__"");
-    using ( DataImport import = new ALBELOR.Data.DataImport( db, DataImport.Modes.Table, ""__tablename__"" ) )
+    using ( DataImport import = new ALBELOR.Data.DataImport( db, DataImport.Modes.SQL, global::__namespace__.__classname__.SQLSelect ) )
         while ( import.Read() )
             new __classname__( this, import );
 }
@@ -278,11 +278,11 @@ if ( filter( typeof( __classname__ ) ) )
 if ( filter( typeof( __classname__ ) ) )
 {
     Trace.WriteLine(""import __tablename__"");
-    __classname__ = ALBELOR.Data.DataImport.ImportList( db, ""__tablename__"", imp => new __classname__(imp) ).ToArray();
+    __classname__ = ALBELOR.Data.DataImport.ImportList( db, global::__namespace__.__classname__.SQLSelect, imp => new __classname__(imp), DataImport.Modes.SQL ).ToArray();
 }
 #endregion
 "
-                        ).Replace( "__tablename__", tableName ).Replace( "__classname__", className );
+                        ).Replace( "__tablename__", tableName ).Replace( "__classname__", className ).Replace( "__namespace__", nameSpace );
 
                     importCode.Append( impCode );
 

@@ -32,6 +32,14 @@ public class DataImportTests
         var workspaceCode = DataImport.GenerateImportClassCode("Shop.Import", db, null, DataImport.GenerateMode.Tables);
         foreach (var table in new[] { "ALBELORProp", "ALBELORUser", "Customer", "Order" })
             Assert.Contains($"public {table}[] {table};", workspaceCode);
+        // with a column left out, the generated import reads the class's own select, in both templates
+        foreach (var (mode, import) in new[]
+                 {
+                     (DataImport.GenerateMode.Tables, "ImportList( db, global::Shop.Import.Order.SQLSelect, imp => new Order(imp), DataImport.Modes.SQL )"),
+                     (DataImport.GenerateMode.Tables | DataImport.GenerateMode.Persistable, "DataImport( db, DataImport.Modes.SQL, global::Shop.Import.Order.SQLSelect )")
+                 })
+            Assert.Contains(import, DataImport.GenerateImportClassCode("Shop.Import", db, (t, c) => t == "Order" && c != "Customer", mode));
+
         var ex = Assert.Throws<Exception>(() =>
             DataImport.GenerateImportClassCode("Shop.Import", db, null, DataImport.GenerateMode.Tables, new[] { "select 1" }));
         Assert.Equal("cannot mix explicit sources and implicit generatemodes for tables/views", ex.Message);
