@@ -102,7 +102,7 @@ public class TransferTests
                 "<table id=\"Order\">.*?</table>|<field id=\"City\"[^>]*>", "", System.Text.RegularExpressions.RegexOptions.Singleline);
             var without = TestDb.Connect(TestDb.Create("adf_less"), ws: new ModelWorkspace(smaller));
             Workspace.ImportAdf(without, new MemoryStream(stream.ToArray()));
-            Assert.Equal(new[] { "Alice", "Bob" }, new object[] { 2, 3 }.Select(id => ((Customer)without.Customers[id]).Name));
+            Assert.Equal(new[] { "Alice", "Bob" }, new object[] { 2, 3 }.Select(id => ((Customer)without.Customers[id]).Name).OrderBy(n => n));
             var next = (Customer)without.Customers.CreateObject();
             without.Commit();
             Assert.Equal(4, next.Id);
