@@ -246,7 +246,7 @@ public void ImportDatabase( Database db, Func<Type, bool> filter = null )
                     using ( DataImport import = new DataImport( db, mode, tableName, filter ) )
                     {
                         classCode = Environment.NewLine +
-                            import.GenerateClass( tableName, className, persistable, DataImport.Modes.Table );
+                            import.GenerateClass( tableName, className, persistable, mode );
                         // Indents every line of the class by one tab so it nests inside the
                         // namespace block.
                         classCode = classCode.Replace( Environment.NewLine, Environment.NewLine + "\t" );
@@ -404,7 +404,7 @@ importMethod + @"
             StringBuilder loadCode = new StringBuilder();
             if ( persistable )
             {
-                loadCode.AppendLine( $"\tpublic {className}( Workspace ws ) {{}} : this (ws ) {{}}" );
+                loadCode.AppendLine( $"\tpublic {className}( Workspace ws ) : base( ws ) {{}}" );
                 loadCode.AppendLine( $"\tpublic {className}( Workspace ws, DataImport import ) : this( ws ){Environment.NewLine}\t{{" );
             }
             else {
@@ -426,9 +426,9 @@ importMethod + @"
             loadCode.AppendLine( "\t}" );
 
             string selectStatement;
-            // For SQLStructure the original statement is kept; otherwise a column list is built
-            // from the filtered columns.
-            if ( mode == Modes.SQLStructure )
+            // For SQL and SQLStructure the original statement is kept; otherwise a column list is
+            // built from the filtered columns.
+            if ( mode == Modes.SQL || mode == Modes.SQLStructure )
                 selectStatement = sqlSource;
             else
                 selectStatement = $"SELECT {select} FROM { _Database.SQLName( sqlSource ) }";

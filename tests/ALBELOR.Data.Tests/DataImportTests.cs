@@ -23,7 +23,10 @@ public class DataImportTests
 
         string code;
         using (var import = new DataImport(db, DataImport.Modes.TableStructure, "Order"))
+        {
             code = import.GenerateClass("Order", null, false);
+            Assert.Contains("public Order( Workspace ws ) : base( ws ) {}", import.GenerateClass("Order"));
+        }
         var calls = Regex.Matches(code, @"import\.(Get\w+)\(").Cast<Match>().Select(m => m.Groups[1].Value).ToArray();
         Assert.Equal(new[] { "GetInt32", "GetDecimal", "GetInt32", "GetDateTime", "GetBoolean", "GetInt32" }, calls);
         Assert.All(calls, call => Assert.NotNull(typeof(DataImport).GetMethod(call, new[] { typeof(int) })));
@@ -39,6 +42,10 @@ public class DataImportTests
                      (DataImport.GenerateMode.Tables | DataImport.GenerateMode.Persistable, "DataImport( db, DataImport.Modes.SQL, global::Shop.Import.Order.SQLSelect )")
                  })
             Assert.Contains(import, DataImport.GenerateImportClassCode("Shop.Import", db, (t, c) => t == "Order" && c != "Customer", mode));
+
+        // an explicit statement is the class's select as it is
+        Assert.Contains("SQLSelect=\"select `Name` from Customer\"",
+            DataImport.GenerateImportClassCode("Shop.Import", db, null, 0, new[] { "select `Name` from Customer" }));
 
         var ex = Assert.Throws<Exception>(() =>
             DataImport.GenerateImportClassCode("Shop.Import", db, null, DataImport.GenerateMode.Tables, new[] { "select 1" }));
