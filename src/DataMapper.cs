@@ -444,7 +444,7 @@ namespace ALBELOR.Data
 				}
 			} catch (Exception e) {
 				Trace.WriteLine(e.ToString());
-				// needed for path queries
+				throw;
 			} finally {
 				_Database.ReleaseReader(reader, cmd);
 			}
@@ -786,7 +786,7 @@ namespace ALBELOR.Data
 				return;
 			// A referenced object is streamed as its integer id, and a null reference as 0.
 			if (fieldObject is IDataObject) {
-				if (obj.Id == null)
+				if (obj.Id == null || ((IDataObject)fieldObject).Id == null)
 					throw new Exception("cannot write object without id");
 				_Workspace.WriteField(Unit, obj.Id, fieldId, (int)(((IDataObject)fieldObject).Id));
 			} else {

@@ -110,7 +110,7 @@ namespace ALBELOR.Data
 		{
 			if (!(obj is IDataObject dobj))
 				return false;
-			if (_Id != dobj.Id)
+			if (!Equals(_Id, dobj.Id))
 				return false;
 			if (dobj.GetType() != GetType())
 				return false;
@@ -260,7 +260,7 @@ namespace ALBELOR.Data
 				DateTime now = DateTime.Now;
 				// The milliseconds are cut off, e.g. 12:00:01.734 becomes 12:00:01.000, so
 				// timestamps stay at whole seconds.
-				now = now.AddMilliseconds(-now.Millisecond); // Remove milliseconds part
+				now = now.AddTicks(-(now.Ticks % TimeSpan.TicksPerSecond)); // Remove milliseconds part
 				obj.Date = now;
 			}
 		} // SetCurrentUser
@@ -281,7 +281,7 @@ namespace ALBELOR.Data
 			if (obj == null)
 				return null;
 			ArrayList modifiedFields = new ArrayList();
-			if (Id != obj.Id)
+			if (!Equals(Id, obj.Id))
 				modifiedFields.Add("Id");
 			return modifiedFields;
 		}

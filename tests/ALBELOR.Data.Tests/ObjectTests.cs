@@ -77,6 +77,8 @@ public class ObjectTests
         var reader = TestDb.Connect(TestDb.Reopen(db));
         var loaded = (Order)reader.Orders.GetObject(orders[0].Id);
         Assert.NotSame(orders[0], loaded);
+        Assert.True(loaded.ObjectIdIsEqual(orders[0]));
+        Assert.Empty(loaded.Difference(orders[0]));
         Assert.Equal(5m, loaded.Amount);
         Assert.Equal(new DateTime(2026, 12, 1), loaded.Date);
         Assert.Equal("Alice", loaded.Customer.Name);
@@ -85,6 +87,7 @@ public class ObjectTests
         Assert.Equal(3, reader.Orders.LoadList().Count);
         var where = reader.Orders.LoadListWhere("`Amount` > 10", "`Amount` desc");
         Assert.Equal(new[] { 25m, 15m }, where.Cast<Order>().Select(o => o.Amount));
+        Assert.ThrowsAny<Exception>(() => reader.Orders.LoadListWhere("`NoSuchColumn` > 10"));
 
         var lazyReader = TestDb.Connect(TestDb.Reopen(db));
         var lazy = (DataList)lazyReader.Orders.LoadList(DataMapper.LoadModes.Lazy);
