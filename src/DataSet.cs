@@ -125,6 +125,8 @@ namespace ALBELOR.Data
 		{
 			get
 			{
+				// Add and Remove change the map under the same lock.
+				lock (this)
 				foreach (Object obj in Entries)
 				{
 					IDataObject dobj = obj as IDataObject;
@@ -351,7 +353,8 @@ namespace ALBELOR.Data
 			}
 			finally
 			{
-				ReleaseCommitLocks(readerlock, lockheld);
+				if (lockheld)
+					ReleaseCommitLocks(readerlock, lockheld);
 			}
 			return theBoolean;
 		}
@@ -431,7 +434,8 @@ namespace ALBELOR.Data
 			}
 			finally
 			{
-				ReleaseCommitLocks(readerlock, lockheld);
+				if (lockheld)
+					ReleaseCommitLocks(readerlock, lockheld);
 			}
 			return theBoolean;
 		}
