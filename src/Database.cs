@@ -427,7 +427,7 @@ public abstract class Database : IDisposable
             case "text":
             case "string":
                 if (def != string.Empty)
-                    def = "'" + def.Replace("'", "\\'") + "'";
+                    def = SQLString(def);
                 break;
             case "datetime":
                 var dt = def != string.Empty ? field.DefaultValDateTime : Common.DateTimeMin;
@@ -459,7 +459,7 @@ public abstract class Database : IDisposable
         Indexes = 0x02,
         References = 0x04,
         All = Table | Indexes,
-        Constraints = 0x04
+        Constraints = 0x08
     }
 
     public IList CreateTableSQL(Unit unit, string tablename, TableSQLModes mode)
@@ -494,7 +494,7 @@ public abstract class Database : IDisposable
             {
                 if (!field.IsReference)
                     continue;
-                var refsql = CreateFieldRefSQL(field);
+                var refsql = CreateFieldRefSQL(field, tablename);
                 if (refsql != null)
                     sql.Add(refsql);
             }
@@ -502,17 +502,17 @@ public abstract class Database : IDisposable
 
         if ((mode & TableSQLModes.Constraints) > 0)
         {
-            AddFieldConstraintsForTable(sql, unit);
+            AddFieldConstraintsForTable(sql, unit, tablename);
         }
 
         return sql;
     }
 
-    private string CreateFieldRefSQL(Field field)
+    private string CreateFieldRefSQL(Field field, string tablename)
     {
         if (!field.IsReference)
             return null;
-        return "alter table " + SQLPrefixTableName(field.Unit) + Environment.NewLine + "add constraint " +
+        return "alter table " + SQLPrefixTableName(tablename) + Environment.NewLine + "add constraint " +
                SQLName("fk" + field.Unit.DbName + field.Name) + Environment.NewLine + "foreign key ( " + SQLName(field) +
                " ) references " + SQLPrefixTableName(field.RefUnit) + " ( " + SQLName(field.RefUnit.IDField) + " ) " +
                Environment.NewLine;
@@ -591,7 +591,7 @@ public abstract class Database : IDisposable
         sql.Append(Environment.NewLine);
     }
 
-    private void AddFieldConstraintsForTable(ArrayList sql, Unit unit)
+    private void AddFieldConstraintsForTable(ArrayList sql, Unit unit, string tablename)
     {
         foreach (Field field in unit.Fields)
         {
@@ -601,7 +601,7 @@ public abstract class Database : IDisposable
             var def = DefaultVal(field);
             if (!string.IsNullOrEmpty(def)) //no constraint or null
             {
-                var constraint = $"alter table {SQLName(unit)} add constraint default {def} for {SQLName(field)}";
+                var constraint = $"alter table {SQLPrefixTableName(tablename)} add constraint {SQLName("df" + unit.DbName + field.Name)} {def} for {SQLName(field)}";
                 sql.Add(constraint);
                 sql.Add(string.Empty);
             }

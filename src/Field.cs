@@ -219,6 +219,9 @@ namespace ALBELOR.Data
 					case FieldType.Double: return st;
 					case FieldType.String: return st;
 					case FieldType.Int: return st;
+					case FieldType.ABool: return st;
+					case FieldType.OBool: return st;
+					case FieldType.Guid: return st;
 					case FieldType.List: // *
 					case FieldType.Object: // *
 						return Field.XMLDbType;

@@ -44,7 +44,10 @@ public class MySqlDatabase : Database
             case "int": return MySqlDbType.Int32;
             case "short": return MySqlDbType.Int16;
             case "byte": return MySqlDbType.UByte;
+            case "abool":
+            case "obool":
             case "bool": return MySqlDbType.Bool;
+            case "guid": return MySqlDbType.Guid;
             case "string": return MySqlDbType.VarString;
             case "text": return MySqlDbType.LongText;
             case "datetime": return MySqlDbType.DateTime;
@@ -66,7 +69,10 @@ public class MySqlDatabase : Database
             case "int": return "int";
             case "short": return "smallint";
             case "byte": return "tinyint unsigned";
+            case "abool":
+            case "obool":
             case "bool": return "tinyint(1)";
+            case "guid": return "char(36)";
             case "string": return "varchar(" + fld.Size + ")";
             case "text": return "longtext";
             case "datetime": return "datetime(3)";

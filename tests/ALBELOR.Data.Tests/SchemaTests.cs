@@ -30,6 +30,18 @@ public class SchemaTests
         var index = TestDb.Rows(db, "select column_name from information_schema.statistics where table_schema = database() " +
                                     "and table_name = @p0 and index_name = @p1 order by seq_in_index", "Customer", "ALBELORDateIndex");
         Assert.Equal(new[] { "ALBELORExpiryDate", "ALBELORLastDate" }, index.Select(r => (string)r[0]));
+
+        // references and default constraints are modes of their own
+        var customer = ShopModel()["Customer"];
+        Assert.DoesNotContain(db.CreateTableSQL(customer, null, Database.TableSQLModes.References).Cast<string>(), s => s.Contains("default"));
+        Assert.Contains("alter table `Customer` add constraint `dfCustomerALBELORVersion` default 0 for `ALBELORVersion`",
+            db.CreateTableSQL(customer, null, Database.TableSQLModes.Constraints).Cast<string>());
+
+        var tags = new Model();
+        tags.LoadFromXMLString("<model id=\"M\"><table id=\"Tag\"><field id=\"Id\" type=\"id\"/><field id=\"Key\" type=\"guid\"/>" +
+                               "<field id=\"On\" type=\"abool\"/><field id=\"Off\" type=\"obool\"/></table></model>");
+        db.ExecSQL(db.CreateTableSQL(tags["Tag"]));
+        Assert.Equal(4, TestDb.Rows(db, columns, "Tag").Count);
     }
 
     [Fact]
