@@ -240,9 +240,14 @@ public abstract class Database : IDisposable
     /// <returns></returns>
     public int ExecAndReleaseCommand(IDbCommand cmd)
     {
-        var ret = ExecCommand(cmd);
-        ReleaseCommand(cmd);
-        return ret;
+        try
+        {
+            return ExecCommand(cmd);
+        }
+        finally
+        {
+            ReleaseCommand(cmd);
+        }
     }
 
     public object ExecSQLScalar(string sql, IDbTransaction trans)

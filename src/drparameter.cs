@@ -127,6 +127,8 @@ namespace ALBELOR.Data
     {
       string fieldpart = BuildPart(FieldSelection.All, NameParMode.Name,
         commasep, eq, null);
+      // Name mode records no parameters; an empty FieldRef keeps GetCommand working.
+      FieldRef = new int[0];
       SQL = "select " + fieldpart + " from " + Tablename;
     }
 
@@ -134,6 +136,7 @@ namespace ALBELOR.Data
     {
       string fieldpart = BuildPart(FieldSelection.Id, NameParMode.Name,
        commasep, eq, null);
+      FieldRef = new int[0];
       SQL = "select " + fieldpart + " from " + Tablename;
     }
 

@@ -53,5 +53,10 @@ public class DatabaseTests
 
         var ex = Assert.Throws<Database.DatabaseException>(() => db.ExecSQL("select nosuchcolumn from Customer"));
         Assert.Contains("select nosuchcolumn from Customer", ex.Message);
+        Assert.Equal(0, db.ConnectionsInUse);
+
+        var select = ws.Customers.SelectParamSQL.GetCommand(null);
+        Assert.Empty(select.Parameters);
+        db.ReleaseCommand(select);
     }
 }
