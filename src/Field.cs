@@ -349,6 +349,8 @@ namespace ALBELOR.Data
 			if(Type != null) nel.SetAttribute(@"type", Type);
 			if(_OldName != null && _OldName != Name)
 				nel.SetAttribute(@"oldname", _OldName);
+			if(_Alias != null && _Alias != Name)
+				nel.SetAttribute(@"alias", _Alias);
 			if(_DbName != null && Name != _DbName)
 				nel.SetAttribute(@"dbname", _DbName);
 			if(_DbType != null && Type != _DbType)
@@ -373,6 +375,8 @@ namespace ALBELOR.Data
 				nel.SetAttribute(@"descriptor", Descriptor.ToString());
 			if(Part != Parts.None)
 				nel.SetAttribute(@"part", Part.ToString());
+			if(Mode != Modes.Define)
+				nel.SetAttribute(@"mode", Mode.ToString().ToLower());
 			if(AutoFullText != true)
 				nel.SetAttribute(@"autofulltext", AutoFullText.ToString().ToLower());
 			return nel;

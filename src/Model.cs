@@ -193,9 +193,9 @@ namespace ALBELOR.Data
       catch (Exception ex)
       {
         System.Diagnostics.Trace.WriteLine(ex.ToString());
+        throw;
       }
-      // A failed file load is only traced; the model is then filled from whatever the document
-      // holds.
+      // A failed file load is traced and rethrown, so no model is filled from an empty document.
       LoadFromXml(doc);
     }
 

@@ -387,6 +387,7 @@ namespace ALBELOR.Data
       if (ExtendedUnit != null)
       {
         elm.SetAttribute(attribute_extends, ExtendedUnit.Name);
+        elm.SetAttribute(attribute_extensionid, ExtensionId.ToString());
       }
       if (BaseType != null)
       {

@@ -38,6 +38,7 @@ public class ModelXmlTests
     {
         var ex = Assert.Throws<Exception>(() => new Model().LoadFromXml(DataPath("UnknownType.xml")));
         Assert.Contains("UnknownType.xml:4: Customer.Name [nosuchtype] has unknown type", ex.Message);
+        Assert.ThrowsAny<IOException>(() => new Model().LoadFromXml(DataPath("NoSuchModel.xml")));
     }
 
     [Fact]
@@ -81,5 +82,11 @@ public class ModelXmlTests
 
         Assert.Equal(xml, reloaded.ToString());
         Assert.Equal(6, reloaded["Customer"].Fields.Count);
+
+        // an extension unit keeps its id, a field its alias and mode
+        var extended = Load(FromString("<table id=\"B\"><field id=\"Id\" type=\"id\"/><field id=\"X\" type=\"string\" alias=\"Ex\" mode=\"override\"/></table>" +
+                                       "<table id=\"A\" extends=\"B\" extensionid=\"3\"/>").ToString());
+        Assert.Equal(3, extended["A"].ExtensionId);
+        Assert.Equal(("Ex", Field.Modes.Override), (extended["B"]["X"].Alias, extended["B"]["X"].Mode));
     }
 }
