@@ -59,15 +59,16 @@ namespace ALBELOR.Data
       return true;
     }
 
-    static void Log(string s)
+    void Log(string s)
     {
-      if (!ConsoleInfo) return;
+      // Script mode's output is this log, so it always writes there.
+      if (!ConsoleInfo && !_Script) return;
       if (s == null) return;
       System.Diagnostics.Trace.WriteLine(s);
       return;
     }
 
-    static void Log(IList s)
+    void Log(IList s)
     {
       if (s == null) return;
       foreach (string item in s) Log(item);
@@ -188,8 +189,7 @@ namespace ALBELOR.Data
           if (!_Script) _Database.DropTable(newtablename);    // need to happen _before_ the anything in here, check the generated SQL!!
           // in jedem Fall inklusive Nonclustered Index anlegen
           newsql = _Database.CreateTableSQL(newunit, newtablename, Database.TableSQLModes.Table);
-          // In script mode statements are only logged, and Log writes only when ConsoleInfo is
-          // set.
+          // In script mode statements are only logged.
           if (_Script)
           {
             Log(newsql);
@@ -238,37 +238,43 @@ namespace ALBELOR.Data
     private void ReplaceChangedTables()
     {
       _Database.OpenDesignMode();
-      foreach (Unit newunit in _ChangedUnits)
+      try
       {
-        string tablename = newunit.DbName;
-        string oldtablename = newunit.OldName;
-        string newtablename = TempName(tablename);
-        // In test mode the filled temp table is dropped and the live table is kept.
-        if (_TestOnly)
+        foreach (Unit newunit in _ChangedUnits)
         {
-          if (!_Script) _Database.DropTable(newtablename);
-        }
-        else
-        {
-          // die alte BioS... löschen, die Neue umbenennen und das Post SQL ablassen
-          IList postsql = _Database.CreateTableProcs(newunit);
-          if (_Script)
+          string tablename = newunit.DbName;
+          string oldtablename = newunit.OldName;
+          string newtablename = TempName(tablename);
+          // In test mode the filled temp table is dropped and the live table is kept.
+          if (_TestOnly)
           {
-            Log(postsql);
+            if (!_Script) _Database.DropTable(newtablename);
           }
           else
           {
-            // The old table is dropped, then the temp table takes the unit's DbName. The live
-            // table is found under OldName only until the rename has been done.
-            if (_Database.TableExists(tablename)) _Database.DropTable(tablename);
-            else if (_Database.TableExists(oldtablename)) _Database.DropTable(oldtablename);
-            else Log("-- " + oldtablename + " missing in old db");
-            _Database.RenameTable(newtablename, tablename);
-            _Database.ExecSQL(postsql);
+            // die alte BioS... löschen, die Neue umbenennen und das Post SQL ablassen
+            IList postsql = _Database.CreateTableProcs(newunit);
+            if (_Script)
+            {
+              Log(postsql);
+            }
+            else
+            {
+              // The old table is dropped, then the temp table takes the unit's DbName. The live
+              // table is found under OldName only until the rename has been done.
+              if (_Database.TableExists(tablename)) _Database.DropTable(tablename);
+              else if (_Database.TableExists(oldtablename)) _Database.DropTable(oldtablename);
+              else Log("-- " + oldtablename + " missing in old db");
+              _Database.RenameTable(newtablename, tablename);
+              _Database.ExecSQL(postsql);
+            }
           }
         }
       }
-      _Database.CloseDesignMode();
+      finally
+      {
+        _Database.CloseDesignMode();
+      }
     }
 
     private void RemoveObsoleteTables()

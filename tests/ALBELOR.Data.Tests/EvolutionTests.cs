@@ -12,6 +12,13 @@ public class EvolutionTests
         .Replace("<field id=\"City\"", "<field id=\"Phone\" type=\"string\" /><field id=\"Town\" oldname=\"City\"")
         .Replace("<table id=\"Order\">", "<table id=\"Purchase\" oldname=\"Order\">");
 
+    class Script : System.Diagnostics.TraceListener
+    {
+        public readonly System.Collections.Concurrent.ConcurrentQueue<string> Lines = new();
+        public override void Write(string message) { }
+        public override void WriteLine(string message) => Lines.Enqueue(message);
+    }
+
     static string[] Tables(Database db) => db.TableList.OrderBy(t => t, StringComparer.Ordinal).ToArray();
 
     [Fact]
@@ -35,7 +42,17 @@ public class EvolutionTests
 
         Assert.False(new ModelUpdater(db, v2).Execute(ModelUpdater.Modes.Check));
         Assert.True(new ModelUpdater(db, v2).Execute(ModelUpdater.Modes.Test));
-        Assert.True(new ModelUpdater(db, v2).Execute(ModelUpdater.Modes.Script));
+        var script = new Script();
+        System.Diagnostics.Trace.Listeners.Add(script);
+        try
+        {
+            Assert.True(new ModelUpdater(db, v2).Execute(ModelUpdater.Modes.Script));
+        }
+        finally
+        {
+            System.Diagnostics.Trace.Listeners.Remove(script);
+        }
+        Assert.Contains(script.Lines, line => line.StartsWith("create table `Purchase#`"));
         Assert.Equal(new[] { "ALBELORProp", "ALBELORUser", "Coupon", "Customer", "Order" }, before);
         Assert.Equal(before, Tables(db));
         Assert.Single(TestDb.Rows(db, "select Id from `Order`"));
