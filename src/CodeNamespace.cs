@@ -95,6 +95,8 @@ namespace ALBELOR.Data;
 					Name = type.Namespace;
 				LoadType (type);
 			}
+			AppDomain.CurrentDomain.ReflectionOnlyAssemblyResolve -=
+				new ResolveEventHandler (CurrentDomain_ReflectionOnlyAssemblyResolve);
 		}
 		bool IsEntity (Type type)
 		{

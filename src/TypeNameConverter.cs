@@ -99,18 +99,17 @@ namespace ALBELOR.Data {
 				case "int" :
 				case "double" :				
 				case "decimal" :
-				// Checks the lowercase "datetime", but GetCSBaseTypeName returns "DateTime", so
-				// this case never matches.
-				case "datetime": return true;
+				case "Guid" :
+				case "DateTime": return true;
 				default: break;
 			}
 			return false;
 		}
 		
 		public static Type GetCSBaseType(string typarg) {
-			string typname = GetCSBaseTypeName(typarg);
+			string typname = GetCSBaseTypeName(typarg) ?? typarg;
 			// The name is lowercased here, so "DateTime" maps to System.DateTime. An unknown type
-			// name gives null and makes ToLower throw.
+			// name is looked up as it is and throws below when no such type exists.
 			switch (typname.ToLower()) {
 				case "byte" : typname = "System.Byte"; break;
 				case "int" : typname = "System.Int32"; break;

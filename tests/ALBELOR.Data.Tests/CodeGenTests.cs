@@ -60,8 +60,9 @@ public class CodeGenTests
         Assert.Equal(typeof(byte[]), TypeNameConverter.GetCSBaseType("bytes"));
         Assert.Equal(typeof(DateTime), TypeNameConverter.GetCSBaseType("datetime"));
         Assert.Null(TypeNameConverter.GetCSBaseTypeName("char"));
-        Assert.Throws<NullReferenceException>(() => TypeNameConverter.GetCSBaseType("char"));
+        Assert.Equal("cannot find type for char/char", Assert.Throws<Exception>(() => TypeNameConverter.GetCSBaseType("char")).Message);
         Assert.Equal(new[] { typeof(double), typeof(Guid), typeof(object), typeof(System.Collections.IList) },
             new[] { "double", "guid", "object", "list" }.Select(TypeNameConverter.GetCSBaseType));
+        Assert.Equal(new[] { true, true, false }, new[] { "datetime", "guid", "string" }.Select(TypeNameConverter.IsValueType));
     }
 }
