@@ -152,6 +152,7 @@ namespace ALBELOR.Data
 					case "lt": escape = "<"; break;
 					case "gt": escape = ">"; break;
 					case "apos": escape = "'"; break;
+					case "quot":
 					case "quote": escape = "\""; break;
 					default: throw new Exception( "unhandled special " + escape );
 				}

@@ -110,7 +110,7 @@ namespace ALBELOR.Data
 					case '<': escape = "&lt;"; break;
 					case '>': escape = "&gt;"; break;
 					case '\'': escape = "&apos;"; break;
-					case '"': escape = "&quote;"; break;
+					case '"': escape = "&quot;"; break;
 					default: throw new Exception( "unhandled escape char " + text[ position ] );
 				}
 				_Builder.Append( escape );
@@ -172,7 +172,9 @@ namespace ALBELOR.Data
 		{
 			if ( d == DateTime.MinValue ) return;
 			WriteElementStart( name );
-			_Builder.Append( d.ToString( _Culture ) );
+			// The invariant general pattern with the fraction of the second, which is left out
+			// when it is zero.
+			_Builder.Append( d.ToString( "MM/dd/yyyy HH:mm:ss.FFFFFFF", _Culture ) );
 			WriteElementEnd( name );
 		}
 

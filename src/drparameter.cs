@@ -300,8 +300,7 @@ namespace ALBELOR.Data
     public static void SetXmlStringNull(IDataParameter par, object val)
     {
       string s = val == null ? null : XmlString(val);
-      // A null value is stored as an empty string because SetString replaces null.
-      SetString(par, s);
+      SetStringNull(par, s);
     }
 
     private static string XmlString(object val)

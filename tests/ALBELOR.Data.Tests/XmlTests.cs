@@ -19,7 +19,7 @@ public class XmlTests
         writer.WriteElementBool("Bool", true);
         writer.WriteElementEnd("Values");
         var xml = writer.ToString();
-        Assert.Contains("<Text>a&lt;b&gt;&amp;&apos;&quote;c</Text>", xml);
+        Assert.Contains("<Text>a&lt;b&gt;&amp;&apos;&quot;c</Text>", xml);
 
         var reader = new XMLReader(xml, null);
         reader.ReadElementStart("Values");
@@ -79,7 +79,7 @@ public class XmlTests
 
         var parameter = ws.Database.GetParameter(0, "text", true);
         ParameterHelper.SetXmlString(parameter, customer);
-        Assert.Contains("<Name>Tom &amp; &quote;Jerry&apos;s&quote; &lt;Shop&gt;</Name>", (string)parameter.Value);
+        Assert.Contains("<Name>Tom &amp; &quot;Jerry&apos;s&quot; &lt;Shop&gt;</Name>", (string)parameter.Value);
         Assert.Contains((string)parameter.Value, xml);
     }
 }
