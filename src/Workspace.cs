@@ -63,17 +63,26 @@ namespace ALBELOR.Data
         }
 
         /// <summary>
-        /// Flushes buffered change records. If no stream exists, this creates a data file in
-        /// DataDirectory.
+        /// Flushes buffered change records and ends streaming, which closes a file that CreateADF
+        /// opened. If no stream exists, this creates a data file in DataDirectory.
         /// </summary>
         public void Dispose()
         {
-            FlushWriteBuffer();
+            DataStream = null;
         }
 
         ~Workspace()
         {
-            Dispose();
+            // An exception on the finalizer thread would end the process, and the streams that
+            // the flush writes to may have been finalized already.
+            try
+            {
+                Dispose();
+            }
+            catch (Exception ex)
+            {
+                Trace.WriteLine("workspace finalizer: " + ex.Message);
+            }
         }
 
         #endregion
@@ -1081,12 +1090,19 @@ namespace ALBELOR.Data
               File.Delete(filepath);
            var dbase=Database.OpenOrCreateFileDatabase(filepath);
            Trace.WriteLine("export to "+filepath+" "+dbase.GetType().Name);
-           var destws=this.OpenExternalWorkspace(dbase,HistoryEnabled);
-           Transfer(this,destws);
-           dbase.Dispose();
+           try
+           {
+              var destws=this.OpenExternalWorkspace(dbase,HistoryEnabled);
+              Transfer(this,destws);
+           }
+           finally
+           {
+              dbase.Dispose();
+           }
            if (filepath!=path)
            {
-              Trace.WriteLine("zip not supported!");
+              File.Delete(filepath);
+              throw new NotSupportedException("zip not supported: " + path);
            }
         }
       
@@ -1101,13 +1117,20 @@ namespace ALBELOR.Data
            var filepath= GetTempPathIfZip(path);
            if (filepath!=path)
            {
-              Trace.WriteLine("zip not supported!");
+              File.Delete(filepath);
+              throw new NotSupportedException("zip not supported: " + path);
            }
            var dbase=Database.OpenOrCreateFileDatabase(filepath);
            Trace.WriteLine("import from "+filepath+" "+dbase.GetType().Name);
            // All selected units in this workspace are replaced by the file's contents.
-           Transfer(OpenExternalWorkspace(dbase, HistoryEnabled),this);
-           dbase.Dispose();
+           try
+           {
+              Transfer(OpenExternalWorkspace(dbase, HistoryEnabled),this);
+           }
+           finally
+           {
+              dbase.Dispose();
+           }
            if (filepath!=path)
               File.Delete(filepath);
         }
@@ -1571,7 +1594,7 @@ namespace ALBELOR.Data
 
         /// <summary>
         /// Background loop that moves buffered change records to the data stream. It is bound to
-        /// the stream that was current when it started, and it exits on the first tick after
+        /// the stream whose assignment started it, and it exits on the first tick after
         /// DataStream points elsewhere. Each non-null stream assignment starts a new loop, so at
         /// most one loop keeps working per stream.
         /// </summary>
@@ -1630,7 +1653,14 @@ namespace ALBELOR.Data
                 }
                 if (_DataStream == null)
                 {
+                    // The setter that CreateADF calls must neither flush this buffer again nor
+                    // replace it, so it is set aside while the file is opened.
+                    var buffer = MemoryBuffer;
+                    var writer = BufferWriter;
+                    MemoryBuffer = null;
                     CreateADF();
+                    MemoryBuffer = buffer;
+                    BufferWriter = writer;
                 }
                 Trace.WriteLine("write adf " + len);
                 // GetBuffer returns the whole backing array, so the count is limited to Length.
@@ -1650,7 +1680,11 @@ namespace ALBELOR.Data
         public void CreateADF(string filePath)
         {
             DataStream = new FileStream(filePath, FileMode.Create, FileAccess.Write, FileShare.Read);
+            _AdfFile = _DataStream;
         }
+
+        // The file that CreateADF opened; it is closed when the stream moves on.
+        private Stream _AdfFile;
 
         internal Stream DataStream
         {
@@ -1665,6 +1699,8 @@ namespace ALBELOR.Data
                 lock (Lock)
                 {
                     FlushWriteBuffer();
+                    _AdfFile?.Dispose();
+                    _AdfFile = null;
                     _DataStream = value;
                     if (value == null)
                     {
@@ -1675,9 +1711,9 @@ namespace ALBELOR.Data
                     MemoryBuffer = new MemoryStream();
                     BufferWriter = new BinaryWriter(MemoryBuffer);
                     BufferWriter.Write(_Model.ToString());
-                    // The lambda reads _DataStream inside the lock, so the flush loop compares
-                    // against the stream assigned here.
-                    Tools.StartBackgroundThread("WorkspaceWriter", () => WriterFlushThread(_DataStream));
+                    // The lambda captures the value assigned here, so the flush loop compares
+                    // against this stream whenever the thread starts.
+                    Tools.StartBackgroundThread("WorkspaceWriter", () => WriterFlushThread(value));
                 }
             }
         }

@@ -56,6 +56,9 @@ public class TransferTests
 #endif
         ex = Assert.Throws<Exception>(() => source.ImportFrom(file));
         Assert.Equal("database file not found for import: " + file, ex.Message);
+        var zip = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".zip");
+        File.WriteAllText(zip, "");
+        Assert.Throws<NotSupportedException>(() => source.ImportFrom(zip));
     }
 
     class ThreadErrors : TraceListener
@@ -125,6 +128,18 @@ public class TransferTests
             Workspace.ImportAdf(reader, new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
             var streamed = reader.Constants.Customer.WalkIn;
             Assert.Equal(new[] { "Streamed", "Harbour" }, new[] { streamed.Name, streamed.City });
+
+            // a workspace that streams to its own file and imports a stream keeps its pending records: Dispose writes them to a new file
+            var dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
+            var streaming = TestDb.Connect(TestDb.Reopen(source.Database));
+            (streaming.DataDirectory, streaming.FlushWriterDelay) = (dir, 60000);
+            streaming.CreateADF(Path.Combine(dir, "own" + Workspace.DataFileExtension));
+            streaming.Customers.WriteFieldValue(streaming.Constants.Customer.WalkIn, (short)(fields.IndexOf(source.Customers.Unit["Name"]) + 1), "Pending");
+            Workspace.ImportAdf(streaming, new MemoryStream(stream.ToArray()));
+            streaming.Dispose();
+            var pending = TestDb.Connect(TestDb.Reopen(source.Database));
+            Workspace.ImportAdf(pending, File.OpenRead(Directory.GetFiles(dir).Single(f => !f.EndsWith("own" + Workspace.DataFileExtension))));
+            Assert.Equal("Pending", pending.Constants.Customer.WalkIn.Name);
 
             Thread.Sleep(200);
             Assert.Equal("", string.Join("\n", errors.Messages));
