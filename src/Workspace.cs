@@ -956,15 +956,15 @@ namespace ALBELOR.Data
         }
 
         /// <summary>
-        /// A background thread traces progress every 5 seconds until the stream field becomes
-        /// null. Only the field is set, so nothing is written into the input. ReadAllFromStream
+        /// A background thread traces progress every 5 seconds until the stream field no longer
+        /// holds the input. Only the field is set, so nothing is written into the input. ReadAllFromStream
         /// disposes the stream through its BinaryReader.
         /// </summary>
         public static void ImportAdf(Workspace sourcews, Stream stream)
         {
             sourcews._DataStream = stream;
             DateTime start = DateTime.UtcNow;
-            Tools.StartBackgroundThread("importer", sourcews.ImportInfo);
+            Tools.StartBackgroundThread("importer", () => sourcews.ImportInfo(stream));
             sourcews.ReadAllFromStream();
             double time = (DateTime.UtcNow - start).TotalSeconds;
             Trace.WriteLine("read in " + time + "s");
@@ -973,14 +973,14 @@ namespace ALBELOR.Data
             Trace.WriteLine("import done");
         }
 
-        void ImportInfo()
+        void ImportInfo(Stream stream)
         {
-            // The import can end before this thread runs: a null or closed stream ends it at once.
-            var stream = _DataStream;
-            if (stream == null || !stream.CanSeek)
+            // The import can end before this thread runs: a closed stream ends it at once. The
+            // thread follows only the stream it was started for.
+            if (!stream.CanSeek)
                 return;
             var length = stream.Length;
-            while (_DataStream != null)
+            while (_DataStream == stream)
             {
                 var pos = stream.Position;
                 // Percent uses integer math. For example, position 250 of length 1000 gives 25%. A
