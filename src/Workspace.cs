@@ -957,8 +957,8 @@ namespace ALBELOR.Data
 
         /// <summary>
         /// A background thread traces progress every 5 seconds until the stream field no longer
-        /// holds the input. Only the field is set, so nothing is written into the input. ReadAllFromStream
-        /// disposes the stream through its BinaryReader.
+        /// holds the input. Only the field is set, so nothing is written into the input.
+        /// ReadAllFromStream disposes the stream through its BinaryReader.
         /// </summary>
         public static void ImportAdf(Workspace sourcews, Stream stream)
         {
@@ -1085,6 +1085,11 @@ namespace ALBELOR.Data
         public void ExportTo(string path, string password)
         {
            var filepath=GetTempPathIfZip(path);
+           if (filepath!=path)
+           {
+              File.Delete(filepath);
+              throw new NotSupportedException("zip not supported: " + path);
+           }
 
            if (File.Exists(filepath))
               File.Delete(filepath);
@@ -1101,8 +1106,7 @@ namespace ALBELOR.Data
            }
            if (filepath!=path)
            {
-              File.Delete(filepath);
-              throw new NotSupportedException("zip not supported: " + path);
+              Trace.WriteLine("zip not supported!");
            }
         }
       
